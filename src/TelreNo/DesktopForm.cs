@@ -101,6 +101,12 @@ internal sealed partial class DesktopForm : Form
         Size = new Size(1080, 780);
         MinimumSize = new Size(520, 420);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application;
+        _web.Dock = DockStyle.Fill;
+        _statusBar.Dock = DockStyle.Bottom;
+        _statusBar.Height = 32;
+        _status.Dock = DockStyle.Fill;
+        _retry.Dock = DockStyle.Right;
+        _retry.Text = "Yenile";
         Controls.Add(_web);
         _statusBar.Controls.Add(_status);
         _statusBar.Controls.Add(_retry);
