@@ -13,9 +13,9 @@ internal static class OfflineSpeechRecognition
     private const int SampleRate = 16000, UtteranceMilliseconds = 8000;
     private static readonly string[] WakePhrases = ["hey sollelor", "takvim"];
 
-    /// <summary>A missing folder throws DirectoryNotFoundException, which ReminderVoice reports.</summary>
+    /// <summary>A missing folder throws DirectoryNotFoundException, whose message the wake loop shows as it is.</summary>
     internal static Vosk.Model LoadModel(string path) =>
-        Directory.Exists(path) ? new Vosk.Model(path) : throw new DirectoryNotFoundException(path);
+        Directory.Exists(path) ? new Vosk.Model(path) : throw new DirectoryNotFoundException("Türkçe ses modeli bulunamadı: " + path);
 
     /// <summary>Gives the text of the first final result, or what was heard when the time runs out.</summary>
     internal static async Task<string?> RecognizeOnceAsync(Vosk.Model model, CancellationToken token) =>
