@@ -41,7 +41,7 @@ public class DesktopFormTests
         host.Expect("\"completed\":true", mark);
         Terminal.WaitFor(() => PageSays(host, "list()", "Kahve (done)"), "the page to take the completion");
         host.Page("desktopBridge.post({ type: 'undo', id: id, dueAt: find(id).dueAt })");
-        Terminal.WaitFor(() => PageSays(host, "list()", "Kahve\n") || PageSays(host, "list()", "Kahve\r\n"), "the page to take the undo");
+        Terminal.WaitFor(() => PageSays(host, "list()", "Kahve" + Environment.NewLine), "the page to take the undo");
     }
 
     [Fact]
