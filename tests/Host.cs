@@ -63,7 +63,7 @@ internal sealed class FormHost : IDisposable
 
     internal FormHost(bool portable = true, bool smoke = false, string? data = null)
     {
-        Data = data ?? Path.Combine(Path.GetTempPath(), "fenbenix-test-" + Guid.NewGuid().ToString("N"));
+        Data = data ?? Temporary();
         Ui(() =>
         {
             Form = new DesktopForm(Data, portable, smoke);
@@ -75,6 +75,9 @@ internal sealed class FormHost : IDisposable
         });
         if (!smoke) Terminal.WaitFor(() => Log.Contains("\"type\":\"state-request\""), "the page to load");
     }
+
+    /// <summary>A new folder name under the temp path, for a test's data.</summary>
+    internal static string Temporary() => Path.Combine(Path.GetTempPath(), "fenbenix-test-" + Guid.NewGuid().ToString("N"));
 
     private static SynchronizationContext StartUiThread()
     {

@@ -2,13 +2,11 @@ namespace TelreNo.Tests;
 
 public class InstallationTests
 {
-    private static string Temporary() => Path.Combine(Path.GetTempPath(), "fenbenix-test-" + Guid.NewGuid().ToString("N"));
-
     [Fact]
     public void InstallCopiesTheProgramWithItsVoiceModel()
     {
         var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        var home = Temporary();
+        var home = FormHost.Temporary();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         try
         {
@@ -25,7 +23,7 @@ public class InstallationTests
     [Fact]
     public void PreferencesSurviveANewInstanceAndAnUnreadableFileReadsAsDefaults()
     {
-        var data = Temporary();
+        var data = FormHost.Temporary();
         new DesktopPreferences(data).SetWakeAccount("a1");
         new DesktopPreferences(data).ConfigureStartup();
         Assert.Equal("a1", new DesktopPreferences(data).WakeAccountId);
@@ -40,7 +38,7 @@ public class InstallationTests
     public void StartupIsSwitchedOnOnceAndTheTrayItemTogglesIt()
     {
         var registration = new StartupRegistration(false);
-        var data = Temporary();
+        var data = FormHost.Temporary();
         try
         {
             using (var host = new FormHost(portable: false, data: data))
