@@ -1,12 +1,21 @@
 // Stand-in for the reminder page at www.sollelor.net/uygulamalar/animsatici, which can't be reached
-// here. It keeps the signed-in account and its reminders in localStorage (a JSON file in the
-// browser profile folder) and talks to the desktop program through desktopBridge. From the input
-// line: signIn('id'), signOut(), addReminder('title', minutesFromNowOrDate, everyMinutes, times),
-// complete('id'), list().
-var store = JSON.parse(localStorage.getItem('reminder-page') || '{"accountId":null,"reminders":[],"series":[]}');
+// here. It keeps the signed-in account, and each account's reminders and series, in localStorage
+// (a JSON file in the browser profile folder), so signing in again brings an account's reminders
+// back, and talks to the desktop program through desktopBridge. From the input line: signIn('id'),
+// signOut(), addReminder('title', minutesFromNowOrDate, everyMinutes, times), complete('id'), list().
+function load(accountId) {
+    var kept = accountId ? JSON.parse(localStorage.getItem('reminder-page/' + accountId) || 'null') : null;
+    return { accountId: accountId, reminders: kept ? kept.reminders : [], series: kept ? kept.series : [] };
+}
+
+var store = load(JSON.parse(localStorage.getItem('reminder-page') || '{"accountId":null}').accountId);
 var pending = { completedLocally: [], acknowledgedCreates: [], acknowledgedIntents: [] };
 
-function save() { localStorage.setItem('reminder-page', JSON.stringify(store)); }
+function save() {
+    localStorage.setItem('reminder-page', JSON.stringify({ accountId: store.accountId }));
+    if (store.accountId)
+        localStorage.setItem('reminder-page/' + store.accountId, JSON.stringify({ reminders: store.reminders, series: store.series }));
+}
 
 function snapshot() {
     desktopBridge.post({ type: 'snapshot', accountId: store.accountId, reminders: store.accountId ? store.reminders : [],
@@ -23,9 +32,9 @@ function newId() {
 
 function find(id) { return store.reminders.filter(function (row) { return row.id === id; })[0]; }
 
-function signIn(accountId) { store = { accountId: accountId, reminders: [], series: [] }; save(); snapshot(); return 'signed in as ' + accountId; }
+function signIn(accountId) { store = load(accountId); save(); snapshot(); return 'signed in as ' + accountId; }
 
-function signOut() { store = { accountId: null, reminders: [], series: [] }; save(); snapshot(); return 'signed out'; }
+function signOut() { store = load(null); save(); snapshot(); return 'signed out'; }
 
 function addReminder(title, when, everyMinutes, times) {
     var dueAt = typeof when === 'number' ? Date.now() + when * 60000 : Date.parse(when);
