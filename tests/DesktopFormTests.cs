@@ -61,11 +61,19 @@ public class DesktopFormTests
         using var host = new FormHost();
         host.Page("desktopBridge.post({ type: 'wake-set', enabled: true })");
         host.Expect("\"error\":\"wake-account-required\"");
+        Assert.Null(host.Field<ReminderEngine>("_engine").CreateWake(null!, new ReminderDraft("Kahve al", DateTimeOffset.Now.AddHours(1))));
         host.Page("signIn('a1'); desktopBridge.post({ type: 'wake-set', enabled: true })");
         host.Expect("{\"type\":\"wake-state\",\"enabled\":true,\"ready\":true");
-        Terminal.Say("hey sollelor", "yarın saat dokuzda kahve al", "evet");
-        host.Expect("\"title\":\"Kahve al\"", Terminal.Mark);
+        Terminal.Say("hey sollelor");
+        // A recognize asked for while the dialogue speaks waits for the dialogue to end.
+        Thread.Sleep(500);
+        host.Page("desktopBridge.post({ type: 'speech-recognize' })");
+        var mark = Terminal.Mark;
+        Terminal.Say("yarın saat dokuzda kahve al", "evet");
+        host.Expect("\"title\":\"Kahve al\"", mark);
         Terminal.WaitFor(() => PageSays(host, "list()", "Kahve al"), "the page to take the reminder");
+        Terminal.Say("kahve yap");
+        host.Expect("{\"type\":\"speech-result\",\"text\":\"kahve yap\"}", mark);
         Assert.True(Terminal.Heard);
     }
 

@@ -134,7 +134,7 @@ sealed internal partial class ReminderEngine
         {
             // Rejects past due times, an account other than the active one, 256 queued creates, or
             // 20,256 rows.
-            if (dueAt <= Now || active?.AccountId != accountId || active.WakeCreates.Count >= 256 || active.Rows.Count >= 20_256) return null;
+            if (dueAt <= Now || active is null || active.AccountId != accountId || active.WakeCreates.Count >= 256 || active.Rows.Count >= 20_256) return null;
             var next = active.Copy(); id = Guid.NewGuid().ToString();
             // A daily reminder becomes a series on all seven weekdays. through is the local day
             // before the start, so the occurrence after it can fall on the start day itself.

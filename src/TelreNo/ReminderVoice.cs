@@ -30,8 +30,8 @@ internal sealed class ReminderVoice(Func<string, ReminderDraft, bool> save) : ID
     /// </summary>
     private readonly object state = new();
     /// <summary>
-    /// Single audio slot, so only one SpeakAsync or RecognizeAsync call uses the speaker or
-    /// microphone at a time; Dispose also takes it before freeing the model.
+    /// Single audio slot, so only one SpeakAsync or RecognizeAsync call or wake turn uses the
+    /// speaker, microphone or model at a time; Dispose also takes it before freeing the model.
     /// </summary>
     private readonly SemaphoreSlim audio = new(1, 1);
     private readonly CancellationTokenSource shutdown = new();
@@ -98,6 +98,7 @@ internal sealed class ReminderVoice(Func<string, ReminderDraft, bool> save) : ID
         {
             if (disposed || accountId == wakeAccount) return;
             wakeSession?.Cancel();
+            wakeSession?.Dispose();
             wakeSession = null;
             wakeAccount = accountId;
             wakeError = null;
@@ -224,7 +225,7 @@ internal sealed class ReminderVoice(Func<string, ReminderDraft, bool> save) : ID
 
     /// <summary>
     /// Returns at once if an interactive call is active or the session is stale, leaving the outer
-    /// loop to wait.
+    /// loop to wait. The audio slot is held through the wake wait and the dialogue.
     /// </summary>
     private async Task ListenAndRespondAsync(CancellationTokenSource session,
         string accountId, CancellationToken cancellationToken)
@@ -235,35 +236,45 @@ internal sealed class ReminderVoice(Func<string, ReminderDraft, bool> save) : ID
             if (interactiveRequests > 0 || wakeSession != session) return;
             wakeCapture = listener;
         }
+        var ownsAudio = false;
         try
         {
-            // Looks up the Turkish voice before listening, so a missing voice ends the loop with
-            // its message before any wake word is heard.
-            _ = GetTurkishVoice();
-            // The callback passed here sets Ready only for this session.
-            await OfflineSpeechRecognition.WaitForWakeAsync(model.Value,
-                () => UpdateWakeState(session, true, null), listener.Token).ConfigureAwait(false);
+            try
+            {
+                await audio.WaitAsync(listener.Token).ConfigureAwait(false);
+                ownsAudio = true;
+                // Looks up the Turkish voice before listening, so a missing voice ends the loop with
+                // its message before any wake word is heard.
+                _ = GetTurkishVoice();
+                // The callback passed here sets Ready only for this session.
+                await OfflineSpeechRecognition.WaitForWakeAsync(model.Value,
+                    () => UpdateWakeState(session, true, null), listener.Token).ConfigureAwait(false);
+            }
+            finally
+            {
+                lock (state) if (wakeCapture == listener) wakeCapture = null;
+            }
+            // Either throw reaches RunWakeAsync: a session cancellation ends the loop, a capture-only
+            // cancellation restarts it.
+            cancellationToken.ThrowIfCancellationRequested();
+            listener.Token.ThrowIfCancellationRequested();
+            // Each listening turn waits 450 ms before recognizing.
+            await ReminderVoiceDialogue.RunAsync(SpeakCoreAsync, async token =>
+            {
+                await Task.Delay(450, token).ConfigureAwait(false);
+                return await OfflineSpeechRecognition.RecognizeOnceAsync(model.Value, token).ConfigureAwait(false);
+            }, draft =>
+            {
+                // The stale-session check and the save run together under the lock, so SetWakeAccount
+                // cannot switch accounts between them.
+                lock (state)
+                    return wakeSession == session && !cancellationToken.IsCancellationRequested && save(accountId, draft);
+            }, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
-            lock (state) if (wakeCapture == listener) wakeCapture = null;
+            if (ownsAudio) audio.Release();
         }
-        // Either throw reaches RunWakeAsync: a session cancellation ends the loop, a capture-only
-        // cancellation restarts it.
-        cancellationToken.ThrowIfCancellationRequested();
-        listener.Token.ThrowIfCancellationRequested();
-        // Each listening turn waits 450 ms before recognizing.
-        await ReminderVoiceDialogue.RunAsync(SpeakCoreAsync, async token =>
-        {
-            await Task.Delay(450, token).ConfigureAwait(false);
-            return await OfflineSpeechRecognition.RecognizeOnceAsync(model.Value, token).ConfigureAwait(false);
-        }, draft =>
-        {
-            // The stale-session check and the save run together under the lock, so SetWakeAccount
-            // cannot switch accounts between them.
-            lock (state)
-                return wakeSession == session && !cancellationToken.IsCancellationRequested && save(accountId, draft);
-        }, cancellationToken).ConfigureAwait(false);
         // Pause after the dialogue before the loop resumes wake listening.
         await Task.Delay(450, cancellationToken).ConfigureAwait(false);
     }
@@ -361,7 +372,7 @@ internal sealed class ReminderVoice(Func<string, ReminderDraft, bool> save) : ID
     /// <summary>
     /// Marks the object disposed and cancels every loop and request through shutdown. The model is
     /// freed on a background task only after it takes the audio slot, so a speak or recognize call
-    /// in progress lets go of the slot first; shutdown is disposed after that.
+    /// or a wake turn in progress lets go of the slot first; shutdown is disposed after that.
     /// </summary>
     public void Dispose()
     {
