@@ -220,7 +220,7 @@ internal sealed partial class DesktopForm : Form
             // before page scripts, so each navigation gets the bridge again.
             await core.AddScriptToExecuteOnDocumentCreatedAsync(await reader.ReadToEndAsync());
             _browserReady = true;
-            core.Navigate("https://www.sollelor.net/uygulamalar/animsatici");
+            core.Navigate(Origin + ReminderRoute);
             if (_smoke)
             {
                 // Smoke mode gives the page 18 seconds, then exits. Cancellation from Dispose is
@@ -331,7 +331,7 @@ internal sealed partial class DesktopForm : Form
         }
         try
         {
-            _web.CoreWebView2.Navigate("https://www.sollelor.net/uygulamalar/animsatici");
+            _web.CoreWebView2.Navigate(Origin + ReminderRoute);
         }
         catch (InvalidOperationException)
         {
@@ -561,7 +561,7 @@ internal sealed partial class DesktopForm : Form
         if (IsReminderPage(_web.Source))
             Post(new { type = "notification-open", id = due.Id });
         else
-            _web.CoreWebView2.Navigate("https://www.sollelor.net/uygulamalar/animsatici?reminder=" + Uri.EscapeDataString(due.Id));
+            _web.CoreWebView2.Navigate(Origin + ReminderRoute + "?reminder=" + Uri.EscapeDataString(due.Id));
     }
 
     private void SetStatus(string? text)

@@ -12,6 +12,7 @@ namespace TelreNo;
 
 static class Program {
     const string Instance = @"Local\TelreNo";
+    const string Activate = @"Local\TelreNo.Activate";
 
     [STAThread]
     static int Main(string[] args) {
@@ -31,8 +32,7 @@ static class Program {
         string? installed = null;
         try {
             if (portable || Installation.IsInstalled) {
-                const string activate = @"Local\TelreNo.Activate";
-                using var wake = new EventWaitHandle(false, EventResetMode.AutoReset, activate);
+                using var wake = new EventWaitHandle(false, EventResetMode.AutoReset, Activate);
                 using var context = new ApplicationContext();
                 // Portable runs get a data folder per process, so process 4120 uses
                 // TelreNo-portable-4120 under the temp path.
@@ -77,7 +77,7 @@ static class Program {
         // creates the event.
         for (var i = 0; i < 12; i++) {
             try {
-                using var existing = EventWaitHandle.OpenExisting(@"Local\TelreNo.Activate");
+                using var existing = EventWaitHandle.OpenExisting(Activate);
                 existing.Set();
                 return;
             } catch (WaitHandleCannotBeOpenedException) {

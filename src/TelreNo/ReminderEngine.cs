@@ -82,7 +82,7 @@ sealed internal partial class ReminderEngine
             wire = JsonSerializer.Deserialize<ReminderWireSnapshot>(document.RootElement, ReminderStorage.Json);
         }
         catch (JsonException) { return false; }
-        if (wire?.Reminders is null || wire.Reminders.Length > 20_000) return false;
+        if (wire?.Reminders is null || wire.Reminders.Length > ReminderState.MaximumRows) return false;
         // A null account with no reminders means sign-out; a null account that carries reminders
         // is rejected.
         if (wire.AccountId is null)
@@ -134,13 +134,13 @@ sealed internal partial class ReminderEngine
         {
             // Rejects past due times, an account other than the active one, 256 queued creates, or
             // 20,256 rows.
-            if (dueAt <= Now || active is null || active.AccountId != accountId || active.WakeCreates.Count >= 256 || active.Rows.Count >= 20_256) return null;
+            if (dueAt <= Now || active is null || active.AccountId != accountId || active.WakeCreates.Count >= ReminderState.MaximumVoiceCreates || active.Rows.Count >= ReminderState.MaximumRows + ReminderState.MaximumVoiceCreates) return null;
             var next = active.Copy(); id = Guid.NewGuid().ToString();
             // A daily reminder becomes a series on all seven weekdays. through is the local day
             // before the start, so the occurrence after it can fall on the start day itself.
             if (draft.DailyTimeZone is { } zoneId)
             {
-                if (next.Series.Count >= 500 || next.Rows.Count >= 20_000 || !TimeZoneInfo.TryFindSystemTimeZoneById(zoneId, out var zone)) return null;
+                if (next.Series.Count >= ReminderState.MaximumSeries || next.Rows.Count >= ReminderState.MaximumRows || !TimeZoneInfo.TryFindSystemTimeZoneById(zoneId, out var zone)) return null;
                 // Converting into the series zone makes startDate the local calendar date rather
                 // than the UTC one.
                 var localStart = TimeZoneInfo.ConvertTime(draft.DueAt, zone);
@@ -323,7 +323,7 @@ sealed internal partial class ReminderEngine
             if (!merged.Rows.TryAdd(key, candidate)) return null;
         }
         // At most 500 series are taken, and invalid ones are skipped instead of failing the merge.
-        foreach (var wireSeries in (wire.Series ?? []).Take(500))
+        foreach (var wireSeries in (wire.Series ?? []).Take(ReminderState.MaximumSeries))
         {
             if (!ReminderState.ValidSeries(wireSeries)) continue;
             var key = wireSeries.Id.ToLowerInvariant(); merged.Series[key] = wireSeries with { Id = key, Title = wireSeries.Title.Trim() };

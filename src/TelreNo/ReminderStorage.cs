@@ -33,7 +33,7 @@ internal sealed class ReminderStorage
 	/// </summary>
 	internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { MaxDepth = 32 };
 	/// <summary>
-	/// 24 &lt;&lt; 20 is 25,165,824 bytes, the same cap that Load and Write apply as a literal.
+	/// 24 &lt;&lt; 20 is 25,165,824 bytes, the cap that Load and Write apply.
 	/// </summary>
 	private const long MaximumFileBytes = 24L << 20;
 
@@ -74,7 +74,7 @@ internal sealed class ReminderStorage
 		try
 		{
 			string path = AccountPath(accountId);
-			if (!File.Exists(path) || new FileInfo(path).Length > 25165824)
+			if (!File.Exists(path) || new FileInfo(path).Length > MaximumFileBytes)
 			{
 				return null;
 			}
@@ -87,7 +87,7 @@ internal sealed class ReminderStorage
 			}
 			// Each dictionary key must equal its value's Id, so a null value or a renamed entry
 			// rejects the whole file.
-			if (reminderState.Rows.Count > 20256 || reminderState.Series.Count > 500 || reminderState.WakeCreates.Count > 256 || reminderState.Rows.Any(static pair => pair.Key != pair.Value?.Id || !ReminderState.ValidRow(pair.Value)) || reminderState.Series.Any(static pair => pair.Key != pair.Value?.Id || !ReminderState.ValidSeries(pair.Value)))
+			if (reminderState.Rows.Count > ReminderState.MaximumRows + ReminderState.MaximumVoiceCreates || reminderState.Series.Count > ReminderState.MaximumSeries || reminderState.WakeCreates.Count > ReminderState.MaximumVoiceCreates || reminderState.Rows.Any(static pair => pair.Key != pair.Value?.Id || !ReminderState.ValidRow(pair.Value)) || reminderState.Series.Any(static pair => pair.Key != pair.Value?.Id || !ReminderState.ValidSeries(pair.Value)))
 			{
 				return null;
 			}
@@ -126,7 +126,7 @@ internal sealed class ReminderStorage
 
 	private bool Write(string path, byte[] bytes)
 	{
-		if ((long)bytes.Length > 25165824L)
+		if (bytes.Length > MaximumFileBytes)
 		{
 			return false;
 		}
