@@ -4,7 +4,7 @@
  */
 namespace TelreNo;
 
-sealed internal partial class ReminderEngine
+internal sealed partial class ReminderEngine
 {
     /// <summary>
     /// Keeps what the snapshot can't know: unacknowledged voice creates (with their row or series)

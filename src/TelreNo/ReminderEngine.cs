@@ -11,7 +11,7 @@ using System.Text.Json;
 
 namespace TelreNo;
 
-sealed internal partial class ReminderEngine
+internal sealed partial class ReminderEngine
 {
     /// <summary>
     /// Completions can be undone for 30 seconds. A failed reading or a failed save waits 60 seconds
@@ -46,7 +46,7 @@ sealed internal partial class ReminderEngine
     /// </summary>
     private long nextSeriesSweep, retryAfterStorageError;
     internal event Action Changed;
-    sealed private record Reading(string AccountId, ReminderRow Row, CancellationTokenSource Cancellation);
+    private sealed record Reading(string AccountId, ReminderRow Row, CancellationTokenSource Cancellation);
 
     internal ReminderEngine(string storageDirectory, Func<string, CancellationToken, Task<bool>> speak, Func<DateTimeOffset> clock = null)
     {

@@ -80,9 +80,9 @@ internal sealed record ReminderSeries(
         // occurrences it already has.
         var generation = date.DayNumber - ReminderState.Epoch.DayNumber;
         var parsed = Guid.ParseExact(Id, "D");
-        var bytes = parsed.ToString("N")[..24] + generation.ToString("x8", System.Globalization.CultureInfo.InvariantCulture);
+        var hex = parsed.ToString("N")[..24] + generation.ToString("x8", System.Globalization.CultureInfo.InvariantCulture);
         return new ReminderRow(
-            Guid.ParseExact(bytes, "N").ToString(),
+            Guid.ParseExact(hex, "N").ToString(),
             Title,
             dueAt,
             Revision: 1,
@@ -231,7 +231,7 @@ internal sealed record ReminderState(
             // none. It never starts earlier than 366 days before today in the series zone, which
             // limits catch-up after a long idle time.
             var cursor = last?.GeneratedDate ?? rule.ThroughDate;
-            var bounded = Max(rule.ThroughDate, UtcCalendarDay(now, zone).AddDays(-366));
+            var bounded = Max(rule.ThroughDate, LocalCalendarDay(now, zone).AddDays(-366));
             if (cursor < bounded)
             {
                 cursor = bounded;
@@ -320,7 +320,7 @@ internal sealed record ReminderState(
     /// Gives the instant's calendar date in the zone, so 02:00 UTC falls on the previous day in a
     /// zone at -05:00.
     /// </summary>
-    private static DateOnly UtcCalendarDay(long instant, TimeZoneInfo zone) =>
+    private static DateOnly LocalCalendarDay(long instant, TimeZoneInfo zone) =>
         DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(
             DateTimeOffset.FromUnixTimeMilliseconds(instant),
             zone).DateTime);

@@ -78,20 +78,20 @@ internal sealed class ReminderStorage
 			{
 				return null;
 			}
-			ReminderState reminderState = JsonSerializer.Deserialize<ReminderState>(File.ReadAllBytes(path), Json);
+			ReminderState? state = JsonSerializer.Deserialize<ReminderState>(File.ReadAllBytes(path), Json);
 			// The stored AccountId must equal the requested one, so a file sitting under another
 			// account's hash name is refused.
-			if (reminderState?.AccountId != accountId || reminderState.Rows == null || reminderState.Series == null || reminderState.Intents == null || reminderState.History == null || reminderState.Undo == null || reminderState.WakeCreates == null)
+			if (state?.AccountId != accountId || state.Rows == null || state.Series == null || state.Intents == null || state.History == null || state.Undo == null || state.WakeCreates == null)
 			{
 				return null;
 			}
 			// Each dictionary key must equal its value's Id, so a null value or a renamed entry
 			// rejects the whole file.
-			if (reminderState.Rows.Count > ReminderState.MaximumRows + ReminderState.MaximumVoiceCreates || reminderState.Series.Count > ReminderState.MaximumSeries || reminderState.WakeCreates.Count > ReminderState.MaximumVoiceCreates || reminderState.Rows.Any(static pair => pair.Key != pair.Value?.Id || !ReminderState.ValidRow(pair.Value)) || reminderState.Series.Any(static pair => pair.Key != pair.Value?.Id || !ReminderState.ValidSeries(pair.Value)))
+			if (state.Rows.Count > ReminderState.MaximumRows + ReminderState.MaximumVoiceCreates || state.Series.Count > ReminderState.MaximumSeries || state.WakeCreates.Count > ReminderState.MaximumVoiceCreates || state.Rows.Any(static pair => pair.Key != pair.Value?.Id || !ReminderState.ValidRow(pair.Value)) || state.Series.Any(static pair => pair.Key != pair.Value?.Id || !ReminderState.ValidSeries(pair.Value)))
 			{
 				return null;
 			}
-			return reminderState;
+			return state;
 		}
 		catch (JsonException)
 		{
@@ -130,18 +130,18 @@ internal sealed class ReminderStorage
 		{
 			return false;
 		}
-		string text = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+		string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
 		try
 		{
 			Directory.CreateDirectory(directory);
 			// CreateNew throws rather than overwrite an existing file, and flushing to disk before
 			// the move means the target is only ever replaced by fully written bytes.
-			using (FileStream fileStream = new FileStream(text, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+			using (FileStream fileStream = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
 			{
 				fileStream.Write(bytes);
 				fileStream.Flush(flushToDisk: true);
 			}
-			File.Move(text, path, overwrite: true);
+			File.Move(temporary, path, overwrite: true);
 			return true;
 		}
 		catch (IOException)
@@ -158,7 +158,7 @@ internal sealed class ReminderStorage
 			{
 				// After a successful move the temp name no longer exists and File.Delete does
 				// nothing; after a failure it removes the partial file.
-				File.Delete(text);
+				File.Delete(temporary);
 			}
 			catch (IOException)
 			{

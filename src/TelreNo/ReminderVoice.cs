@@ -321,9 +321,9 @@ internal sealed class ReminderVoice(Func<string, ReminderDraft, bool> save) : ID
     /// Prefers an exact tr-TR voice, then any tr- variant. With neither installed it throws a
     /// message that AudioError recognizes by its prefix and passes through unchanged.
     /// </summary>
-    private static Windows.Media.SpeechSynthesis.VoiceInformation GetTurkishVoice()
+    private static VoiceInformation GetTurkishVoice()
     {
-        var voices = Windows.Media.SpeechSynthesis.SpeechSynthesizer.AllVoices;
+        var voices = SpeechSynthesizer.AllVoices;
         return voices.FirstOrDefault(candidate => candidate.Language
                 .Equals("tr-TR", StringComparison.OrdinalIgnoreCase)) ??
             voices.FirstOrDefault(candidate => candidate.Language
