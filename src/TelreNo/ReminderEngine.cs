@@ -222,7 +222,7 @@ internal sealed partial class ReminderEngine
     {
         lock (gate)
         {
-            var rows = active?.Rows.Values.Where(active.IsPending).Select(row => { var playback = active.PlaybackOf(row); return (object)new { Id = row.Id, DueAt = row.DueAt, ReadCount = playback?.ReadCount ?? 0, LastReadAt = playback?.LastReadAt, NextReadAt = active.NextRead(row) }; }).ToArray() ?? [];
+            var rows = active?.Rows.Values.Where(active.IsPending).Select(row => { var playback = active.PlaybackOf(row); return new { Id = row.Id, DueAt = row.DueAt, ReadCount = playback?.ReadCount ?? 0, LastReadAt = playback?.LastReadAt, NextReadAt = active.NextRead(row) }; }).ToArray() ?? [];
             // CurrentId is set only while the reading in progress still matches its row.
             return JsonSerializer.Serialize(new { AccountId = active?.AccountId, Items = rows, CurrentId = active is not null && reading is not null && CanKeepReading(active, reading) ? reading.Row.Id : null }, ReminderStorage.Json);
         }
